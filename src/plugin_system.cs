@@ -21,7 +21,7 @@ namespace plugins
 		private const string VERSAO = "v8 10/06/2024";
 		private const string NAMESPACE="http://www.abrasf.org.br/nfse.xsd";
 		private const string CABECALHO="<?xml version='1.0' encoding='UTF-8'?>"+
-			   		 							"<cabecalho xmlns=\"http://www.abrasf.org.br/nfse.xsd\""+
+			   		 							"<cabecalho xmlns=\"http://www.abrasf.org.br/nfse.xsd\" "+
 			   		 							"versao=\"0.01\"><versaoDados>2.01</versaoDados></cabecalho>";
 
 		public void Versao(ref string versao){
