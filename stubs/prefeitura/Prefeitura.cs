@@ -113,8 +113,6 @@ namespace prefeitura
 		private string Responde(string operacao, string cabecalho, string dados)
 		{
 			string raiz = operacao + "Resposta";
-			if (raiz != "GerarNfseResposta" && raiz != "SubstituirNfseResposta" && raiz != "CancelarNfseResposta" && raiz != "ConsultarNfseFaixaResposta")
-				throw new Exception("Operação " + operacao + " não atendida");
 			try{
 				ConfereCabecalho(cabecalho);
 				ConfereAssinaturas(dados);
@@ -145,7 +143,7 @@ namespace prefeitura
 					Nota nota = Busca(envio.Element(N + "Pedido"));
 					Cancela(nota, envio.Element(N + "Pedido"));
 					return new XElement(N + "RetCancelamento", nota.Cancelamento);
-				default:
+				case "ConsultarNfseFaixa":
 					string prestador = Documento(envio.Element(N + "Prestador"));
 					XElement faixa = envio.Element(N + "Faixa");
 					long inicial = (long)faixa.Element(N + "NumeroNfseInicial");
@@ -155,6 +153,8 @@ namespace prefeitura
 					if (lista.Count == 0)
 						throw new Recusa("E080", "Nenhuma NFS-e do prestador na faixa " + inicial + " a " + final, "Informe uma faixa com NFS-e emitidas");
 					return new XElement(N + "ListaNfse", lista);
+				default:
+					throw new Exception("Operação " + operacao + " não atendida");
 			}
 		}
 
