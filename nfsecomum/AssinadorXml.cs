@@ -1,3 +1,4 @@
+using System.Linq;
 using System.Security.Cryptography.X509Certificates;
 using System.Security.Cryptography.Xml;
 using System.Xml;
@@ -19,11 +20,7 @@ namespace nfsecomum
 		/// <param name="documento">Documento assinado</param>
 		public static void AssinaXML(X509Certificate2 certificado, string tag, string atributoId, string tagAssinatura, ref XmlDocument documento)
 		{
-			XmlNodeList elementos = documento.GetElementsByTagName(tag);
-			XmlElement[] assinados = new XmlElement[elementos.Count];
-			for (int i = 0; i < assinados.Length; i++)
-				assinados[i] = (XmlElement)elementos[i];
-
+			XmlElement[] assinados = documento.GetElementsByTagName(tag).Cast<XmlElement>().ToArray();
 			for (int i = 0; i < assinados.Length; i++){
 				SignedXml assinatura = new SignedXml(documento);
 				assinatura.SigningKey = certificado.PrivateKey;

@@ -234,7 +234,8 @@ namespace prefeitura
 		{
 			XElement identificacao = pedido.Element(N + "InfPedidoCancelamento").Element(N + "IdentificacaoNfse");
 			string numero = (string)identificacao.Element(N + "Numero");
-			Nota nota = notas.FirstOrDefault(n => n.Prestador == Documento(identificacao) && n.Numero.ToString() == numero);
+			string prestador = Documento(identificacao);
+			Nota nota = notas.FirstOrDefault(n => n.Prestador == prestador && n.Numero.ToString() == numero);
 			if (nota == null)
 				throw new Recusa("E078", "NFS-e " + numero + " não encontrada para o prestador", "Informe o número de uma NFS-e emitida");
 			if (nota.Cancelamento != null)
