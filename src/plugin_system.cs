@@ -171,6 +171,7 @@ namespace plugins
 					}
 				}catch(Exception ex){
 					Log.WriteLine("ERRO Substituição: "+ ex.ToString());
+					throw;
 				}
 			}else{
 				nfse_system.GerarNfseEnvio envGerarNfseEnvio = ConverteEnviarLoteRpsEnvio(envio.EnviarLoteRpsEnvio, envio);
@@ -274,6 +275,7 @@ namespace plugins
 					}
 				}catch(Exception ex){
 					Log.WriteLine("ERRO trata resposta: "+ ex.ToString());
+					throw;
 				}
 			}
 		}
@@ -299,7 +301,7 @@ namespace plugins
 		public void BeltaroConsultarNfseRps(BeltaroConsultarNfseRpsEnvio envio, string url,X509Certificate2 certificado, ref string resposta)
 		{
 			Log.WriteLine("plugin_system BeltaroConsultarNfseRps " + VERSAO);
-			string nomeArquivo = envio.ConsultarNfseRpsEnvio.Prestador.CpfCnpj.Item + "." + envio.ConsultarNfseRpsEnvio.IdentificacaoRps.Numero + "." +
+			string nomeArquivo = envio.ConsultarNfseRpsEnvio.Prestador.CpfCnpj.Item + "." + Int64.Parse(envio.ConsultarNfseRpsEnvio.IdentificacaoRps.Numero) + "." +
 						    envio.ConsultarNfseRpsEnvio.IdentificacaoRps.Serie;
 
 			StreamReader ifile = new StreamReader("lotes\\" + nomeArquivo); // abre arquivo para leitura
@@ -627,9 +629,10 @@ namespace plugins
 			dest.SubstituicaoNfse.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CodigoMunicipio = orig.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Servico.CodigoMunicipio;
 			dest.SubstituicaoNfse.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CpfCnpj = new nfse_system.tcCpfCnpj();
 			if (orig.LoteRps.CpfCnpj.Item.Length == 14)
-				dest.SubstituicaoNfse.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CpfCnpj.Item = orig.LoteRps.CpfCnpj.Item;
+				dest.SubstituicaoNfse.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CpfCnpj.ItemElementName = nfse_system.ItemChoiceType.Cnpj;
 			else
-				dest.SubstituicaoNfse.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CpfCnpj.Item = orig.LoteRps.CpfCnpj.Item;
+				dest.SubstituicaoNfse.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CpfCnpj.ItemElementName = nfse_system.ItemChoiceType.Cpf;
+			dest.SubstituicaoNfse.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CpfCnpj.Item = orig.LoteRps.CpfCnpj.Item;
 			dest.SubstituicaoNfse.Pedido.InfPedidoCancelamento.IdentificacaoNfse.InscricaoMunicipal = orig.LoteRps.InscricaoMunicipal;
 			dest.SubstituicaoNfse.Pedido.InfPedidoCancelamento.CodigoCancelamentoSpecified = true;
 			dest.SubstituicaoNfse.Pedido.InfPedidoCancelamento.CodigoCancelamento = 1;
@@ -1128,7 +1131,7 @@ namespace plugins
 			if (origDeclaracaoPrestacaoServico.Prestador != null){
 				destDeclaracaoPrestacaoServico.Prestador = new nfsetipos.tcIdentificacaoPrestador();
 				destDeclaracaoPrestacaoServico.Prestador.CpfCnpj = new nfsetipos.tcCpfCnpj();
-				destDeclaracaoPrestacaoServico.Prestador.CpfCnpj.ItemElementName = nfsetipos.ItemChoiceType.Cnpj;
+				destDeclaracaoPrestacaoServico.Prestador.CpfCnpj.ItemElementName = origDeclaracaoPrestacaoServico.Prestador.CpfCnpj.ItemElementName == nfse_system.ItemChoiceType.Cnpj ? nfsetipos.ItemChoiceType.Cnpj : nfsetipos.ItemChoiceType.Cpf;
 				destDeclaracaoPrestacaoServico.Prestador.CpfCnpj.Item = origDeclaracaoPrestacaoServico.Prestador.CpfCnpj.Item;
 				destDeclaracaoPrestacaoServico.Prestador.InscricaoMunicipal = origDeclaracaoPrestacaoServico.Prestador.InscricaoMunicipal;
 			}
@@ -1295,8 +1298,8 @@ namespace plugins
 							  cor = children.InnerText;
 							}	
 						}
-            msg = msg.Replace("<", "(").Replace(">", ")");
-            cor = cor.Replace("<", "(").Replace(">", ")");			
+            msg = msg.Replace("&", "&amp;").Replace("<", "(").Replace(">", ")");
+            cor = cor.Replace("&", "&amp;").Replace("<", "(").Replace(">", ")");			
 						
 						result=result + "<MensagemRetorno><Codigo>"+cod+"</Codigo><Mensagem>"+ msg+"</Mensagem><Correcao>"+
 										cor+"</Correcao></MensagemRetorno>";
@@ -1329,7 +1332,7 @@ namespace plugins
 		/// usado no pedido de substituição
 		/// </summary>
 		private string BuscaNFporRPS(string cnpj, string numRps, string serRps){
-			string arquivo = "lotes\\" + cnpj + "." + numRps + "." +serRps;
+			string arquivo = "lotes\\" + cnpj + "." + Int64.Parse(numRps) + "." +serRps;
 			string nstr = "";
 			if(System.IO.File.Exists(arquivo))
 			{

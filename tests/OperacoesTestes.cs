@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -16,6 +17,7 @@ namespace tests
 	public class OperacoesTestes : Ambiente
 	{
 		private static readonly XNamespace N = NS;
+		private const string CNPJ = "<Cnpj>11222333000181</Cnpj>", CPF = "<Cpf>12345678909</Cpf>";
 		private readonly Prefeitura prefeitura;
 		private readonly string url;
 
@@ -95,6 +97,22 @@ namespace tests
 			List<XElement> notas = Faixa();
 			Assert.NotNull(notas[0].Element(N + "NfseCancelamento"));
 			Assert.Null(notas[1].Element(N + "NfseCancelamento"));
+
+			// prestador com CPF: o pedido de cancelamento da substituição leva o CPF como Cpf
+			Executa("enviar", "enviar.xml", CNPJ, CPF);
+			Executa("enviar", "substituir.xml", CNPJ, CPF);
+			Assert.NotNull(XDocument.Parse(Executa("consultarnfse", "consultarnfse.xml", CNPJ, CPF)).Descendants(N + "NfseCancelamento").FirstOrDefault());
+		}
+
+		[Fact]
+		public void FalhaAoGravarOArquivoDoRpsChegaAoChamador()
+		{
+			// uma pasta com o nome do arquivo do RPS impede gravá-lo depois de a NFS-e ser emitida
+			Directory.CreateDirectory("lotes\\11222333000181.2.A");
+			Directory.CreateDirectory("lotes\\11222333000181.3.A");
+			Executa("enviar", "enviar.xml");
+			Assert.ThrowsAny<Exception>(() => Executa("enviar", "substituir.xml"));
+			Assert.ThrowsAny<Exception>(() => Executa("enviar", "enviar.xml", "<Numero>1</Numero>", "<Numero>3</Numero>"));
 		}
 
 		[Fact]

@@ -114,6 +114,10 @@ namespace tests
 
 			ConfereNfse(((ConsultarNfseFaixaRespostaListaNfse)plugin.ConverteConsultarNfseResposta(Le<nfse_system.ConsultarNfseFaixaResposta>(
 				"<ConsultarNfseFaixaResposta xmlns=\"" + NS + "\"><ListaNfse>" + NFSE + "</ListaNfse></ConsultarNfseFaixaResposta>")).Item).CompNfse[0]);
+
+			tcCompNfse comp = (tcCompNfse)plugin.ConverteConsultarNfseRpsResposta(Le<nfse_system.ConsultarNfseRpsResposta>("<ConsultarNfseRpsResposta xmlns=\"" + NS + "\">" +
+				NFSE.Replace("<Prestador><CpfCnpj><Cnpj>11222333000181</Cnpj>", "<Prestador><CpfCnpj><Cpf>12345678909</Cpf>") + "</ConsultarNfseRpsResposta>")).Item;
+			Assert.Equal(ItemChoiceType.Cpf, comp.Nfse.InfNfse.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.Prestador.CpfCnpj.ItemElementName);
 		}
 
 		[Fact]

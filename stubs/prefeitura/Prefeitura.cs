@@ -180,10 +180,11 @@ namespace prefeitura
 			}
 		}
 
-		/// <summary>CNPJ ou CPF do elemento CpfCnpj filho</summary>
+		/// <summary>Tipo e número do documento do elemento CpfCnpj filho: um CPF não é o CNPJ de mesmos dígitos</summary>
 		private static string Documento(XElement pai)
 		{
-			return pai.Element(N + "CpfCnpj").Elements().First().Value;
+			XElement documento = pai.Element(N + "CpfCnpj").Elements().First();
+			return documento.Name.LocalName + " " + documento.Value;
 		}
 
 		/// <summary>
