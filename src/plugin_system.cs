@@ -58,8 +58,6 @@ namespace plugins
 			Log.WriteLine("plugin_system BeltaroEnviarLoteRps " + VERSAO);
 
       MemoryStream msDados = new MemoryStream(512000);
-			Stream str = msDados;
-			str = msDados;
 			XmlSerializer XMLSerializer = null;
 			Byte[] myBytes = null;
 			string strDados = "";
@@ -1200,7 +1198,7 @@ namespace plugins
 				nfse_system.GerarNfseRespostaListaNfse origResp  = (nfse_system.GerarNfseRespostaListaNfse)orig.Item;
 				
 				if(origResp.CompNfse != null && origResp.CompNfse.Nfse != null && origResp.CompNfse.Nfse.InfNfse != null)
-					NumeroNfse = (origResp.CompNfse.Nfse.InfNfse.Numero);
+					NumeroNfse = origResp.CompNfse.Nfse.InfNfse.Numero;
 
 				dest.Items = new object[3];
 				dest.ItemsElementName = new nfsetipos.ItemsChoiceType3[3];
@@ -1249,7 +1247,7 @@ namespace plugins
 				return conteudo;
 			}catch(Exception ex){
 				Log.WriteLine("ERRO LeArquivoConsultarloteRpsResposta(): "+ ex.ToString());
-				return conteudo = "<ConsultarLoteRpsResposta xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns=\"http://www.abrasf.org.br/nfse.xsd\">" +                         
+				return "<ConsultarLoteRpsResposta xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns=\"http://www.abrasf.org.br/nfse.xsd\">" +                         
                          "<Situacao>3</Situacao><ListaMensagemRetorno><MensagemRetorno><Codigo>99</Codigo><Mensagem>Arquivo " + nomeArquivo + " não encontrado na pasta lotes!</Mensagem></MensagemRetorno>" +
                          "</ListaMensagemRetorno></ConsultarLoteRpsResposta>";
 			}
@@ -1334,7 +1332,7 @@ namespace plugins
 		private string BuscaNFporRPS(string cnpj, string numRps, string serRps){
 			string arquivo = "lotes\\" + cnpj + "." + Int64.Parse(numRps) + "." +serRps;
 			string nstr = "";
-			if(System.IO.File.Exists(arquivo))
+			if(File.Exists(arquivo))
 			{
 				StreamReader ifile = new StreamReader(arquivo); // abre arquivo para leitura
 				string numRps_RET = ifile.ReadLine();
