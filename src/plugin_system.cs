@@ -150,7 +150,7 @@ namespace plugins
 					}else{
 						// ERRO Montar retorno com a lista de mensagens da prefeitura
             string opSituacao = "3";
-						string resp = retornaMesagemRetorno(strResposta, ref opSituacao);
+						string resp = retornaMensagemRetorno(strResposta, ref opSituacao);
 						XmlNodeList listaRetorno = responseDoc.GetElementsByTagName("MensagemRetorno","*");
 						if(listaRetorno != null && listaRetorno.Count > 0){
 							string nomeArquivo = envio.ComplementoRps[0].IdentificacaoRps.Serie + "." + 
@@ -254,7 +254,7 @@ namespace plugins
 					}else{
 						// ERRO Montar retorno com a lista de mensagens da prefeitura
             string opSituacao = "3";
-						string resp = retornaMesagemRetorno(strResposta, ref opSituacao);
+						string resp = retornaMensagemRetorno(strResposta, ref opSituacao);
 						XmlNodeList listaRetorno = responseDoc.GetElementsByTagName("MensagemRetorno","*");
 						if(listaRetorno != null && listaRetorno.Count > 0){
 							string nomeArquivo = envio.ComplementoRps[0].IdentificacaoRps.Serie + "." + 
@@ -1258,10 +1258,10 @@ namespace plugins
 		/// </summary>
 		/// <param name="resp">XML de resposta a ser convertido</param>
 		/// <returns></returns>
-		private string retornaMesagemRetorno(string resp)
+		private string retornaMensagemRetorno(string resp)
 		{
       string opSituacao = "";
-			return retornaMesagemRetorno(resp, ref opSituacao);
+			return retornaMensagemRetorno(resp, ref opSituacao);
 		}
 		/// <summary>
 		/// Método que trata respostas de erro e alerta da prefeitura retornando no formato esperado na solução
@@ -1269,7 +1269,7 @@ namespace plugins
 		/// <param name="resp">XML de resposta a ser convertido</param>
     /// <param name="situacao">Situacao da consulta; recebe 2 quando a prefeitura retorna o código E221</param>
 		/// <returns></returns>
-		private string retornaMesagemRetorno(string resp, ref string situacao)
+		private string retornaMensagemRetorno(string resp, ref string situacao)
 		{
 			string result = "";
 			XmlDocument doc = new XmlDocument();
@@ -1331,7 +1331,7 @@ namespace plugins
 		/// </summary>
 		private string BuscaNFporRPS(string cnpj, string numRps, string serRps){
 			string arquivo = "lotes\\" + cnpj + "." + Int64.Parse(numRps) + "." +serRps;
-			string nstr = "";
+			string numeroNfse = "";
 			if(File.Exists(arquivo))
 			{
 				StreamReader ifile = new StreamReader(arquivo); // abre arquivo para leitura
@@ -1342,9 +1342,9 @@ namespace plugins
 				string datNot_RET = ifile.ReadLine();
 				string numNot_RET = ifile.ReadLine();
 				string codVer_RET = ifile.ReadLine();			
-		 	 	nstr = numNot_RET;
+		 	 	numeroNfse = numNot_RET;
 				ifile.Close();	
-				if(nstr==""){
+				if(numeroNfse==""){
 					Log.WriteLine( "ERRO: Numero da nota em branco no arquivo " + arquivo + "!");
 				}else
 					Log.WriteLine( "BuscaNFporRPS( "+ arquivo + " ): "+ numNot_RET);
@@ -1353,7 +1353,7 @@ namespace plugins
 			{
 				Log.WriteLine( "ERRO: arquivo " + arquivo + " não encontrado!");
 			}
-			return nstr;
+			return numeroNfse;
 		}
 	}
 }
